@@ -113,6 +113,7 @@ public partial class TimeRewinder : Node
 				GD.Print("It's not rewind time");
 			}
 			_rewind = value;
+			RewindChanged?.Invoke(value);
 			foreach (var body in _bodies)
 			{
 				GDScript script = body.rigidBody.GetScript().As<Script>() as GDScript;
