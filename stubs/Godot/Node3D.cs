@@ -57,14 +57,14 @@ public class Node3D : Node
 
 public class Camera3D : Node3D
 {
-    public float Fov { get; set; } = 75;
+    const float VerticalFov = 75;
     public bool Current => GetViewport()?.GetCamera3D() == this;
     public void MakeCurrent() => GetViewport().Camera = this;
 
     public Vector3 ProjectPosition(Vector2 screenPoint, float zDepth)
     {
         var size = GetViewport().GetVisibleRect().Size;
-        var halfHeight = MathF.Tan(Mathf.DegToRad(Fov / 2)) * zDepth;
+        var halfHeight = MathF.Tan(Mathf.DegToRad(VerticalFov / 2)) * zDepth;
         var local = new Vector3((2 * screenPoint.X / size.X - 1) * halfHeight * size.X / size.Y,
             (1 - 2 * screenPoint.Y / size.Y) * halfHeight, -zDepth);
         return GlobalPosition + GlobalQuaternion * local;
