@@ -80,6 +80,8 @@ public class GameTests
         Assert.Equal("Your photograph score: 4", GameOverScreen.Instance.ScoreLabel.Text);
         Assert.True(_game.Tree.Paused);
         Assert.Equal(Input.MouseModeEnum.Visible, Input.MouseMode);
+        for (var i = 0; i < 40; i++) _game.Tree.CurrentScene.AddChild(new RigidBody3D { Position = new(0, 1, -20 - i), CollisionLayer = 8 });
+        Assert.Equal(43, Tripod.GetObjectsInFrame().Count);
     }
 
     [Fact]

@@ -76,6 +76,7 @@ public class SceneTree
 
     public void ChangeSceneToPacked(PackedScene scene) => _nextScene = scene;
     public void ReloadCurrentScene() => _nextScene = _scene;
+    public int GetNodeCount() => Root.Branch().Count();
 
     internal Tween Add(Tween tween)
     {

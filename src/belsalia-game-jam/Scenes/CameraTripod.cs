@@ -146,7 +146,7 @@ public partial class CameraTripod : RigidBody3D
 
         var bodies = new List<RigidBody3D>();
 
-        var results = GetWorld3D().DirectSpaceState.IntersectShape(query);
+        var results = GetWorld3D().DirectSpaceState.IntersectShape(query, GetTree().GetNodeCount());
         GD.Print(results.Count);
         foreach (var result in results)
         {
