@@ -163,8 +163,7 @@ public partial class TimeRewinder : Node
 			{
 				if (Rewind)
 				{
-					var value = body.Rewind();
-					if (value) 
+					if (body.Rewind()) 
 					{
 						notEmpty = true;	
 					}
@@ -196,7 +195,7 @@ public partial class TimeRewinder : Node
 				Rewind = false;
 			}
 
-			_updateTimer -= 0.5f;	
+			_updateTimer -= RigidBodyHistory.FREQUENCY;	
 		}
 
 
