@@ -89,8 +89,8 @@ public partial class Truck : VehicleBody3D
 
 			float intendedCameraYAngle = -inputVector.X * CameraTurnMaxAngle;
 			intendedCameraYAngle *= Mathf.Clamp(LinearVelocity.Project(-GlobalBasis.Column2).Length() / 5f, 0f, 1f);
-			float camTurnDiffRads = Mathf.RadToDeg(Mathf.AngleDifference(CameraPivot.Rotation.Y, Mathf.DegToRad(intendedCameraYAngle)));
-			float newCamAngle = CameraPivot.RotationDegrees.Y +  Mathf.Clamp(camTurnDiffRads, -CameraTurnMaxAngle * (float)delta, CameraTurnMaxAngle * (float)delta);
+			float camTurnDiffDegrees = Mathf.RadToDeg(Mathf.AngleDifference(CameraPivot.Rotation.Y, Mathf.DegToRad(intendedCameraYAngle)));
+			float newCamAngle = CameraPivot.RotationDegrees.Y +  Mathf.Clamp(camTurnDiffDegrees, -CameraTurnMaxAngle * (float)delta, CameraTurnMaxAngle * (float)delta);
 			CameraPivot.RotationDegrees = new Vector3(0f, newCamAngle, 0f);
 		}
 		else
